@@ -103,3 +103,44 @@ public enum SteamRegion
     /// </summary>
     International = 1
 }
+
+/// <summary>
+/// 应用设置（应用数据目录中的 settings.json）
+/// </summary>
+public class AppSettings
+{
+    private static readonly JsonSerializerOptions Options = new() { WriteIndented = true, Converters = { new JsonStringEnumConverter() } };
+
+    /// <summary>
+    /// 启动时读取一次的设置
+    /// </summary>
+    public static AppSettings Instance { get; } = Load();
+
+    /// <summary>
+    /// 最小化行为
+    /// </summary>
+    public MinimizeBehavior MinimizeBehavior { get; set; }
+
+    /// <summary>
+    /// Steam 社区地址（徽章页）
+    /// </summary>
+    public string SteamCommunityUrl { get; set; } = "https://steamcommunity.com";
+
+    /// <summary>
+    /// Steam 商店地址（游戏详情）
+    /// </summary>
+    public string SteamStoreUrl { get; set; } = "https://store.steampowered.com";
+
+    /// <summary>
+    /// Steam CDN 地址（头像与游戏图片）
+    /// </summary>
+    public string SteamCdnUrl { get; set; } = "https://cdn.akamai.steamstatic.com";
+
+    private static AppSettings Load()
+    {
+        var path = System.IO.Path.Combine(Models.AppConstants.AppDataFolder, "settings.json");
+        return System.IO.File.Exists(path)
+            ? JsonSerializer.Deserialize<AppSettings>(System.IO.File.ReadAllText(path), Options) ?? new AppSettings()
+            : new AppSettings();
+    }
+}

@@ -403,13 +403,13 @@ namespace Steam_Card_Farmer.ViewModels
                 FarmingMode.SpecificId => $"指定ID挂机 (已选 {Games.Count(g => g.IsSelected && g.IsManuallyAdded)} 个)",
                 _ => "已保存"
             };
-            var toast = _toastManager.CreateToast()
+            var savedToast = _toastManager.CreateToast()
                 .OfType(NotificationType.Success)
                 .WithTitle("游戏选择")
                 .WithContent($"模式: {modeName}")
                 .Dismiss().ByClicking()
                 .Dismiss().After(TimeSpan.FromSeconds(3));
-            toast.Queue();
+            savedToast.Queue();
 
             // 7. 关闭窗口
             closeAction?.Invoke();
