@@ -302,10 +302,9 @@ public class SteamService : ISteamService
             var json = await Http.GetStringAsync($"{AppSettings.Instance.SteamStoreUrl}/api/appdetails?appids={game.AppId}");
             using var doc = JsonDocument.Parse(json);
             var entry = doc.RootElement.GetProperty(game.AppId.ToString());
-            if (entry.GetProperty("success").GetBoolean())
-            {
-                game.Name = entry.GetProperty("data").GetProperty("name").GetString() ?? game.Name;
-            }
+            game.Name = entry.GetProperty("success").GetBoolean()
+                ? entry.GetProperty("data").GetProperty("name").GetString() ?? game.Name
+                : $"AppID {game.AppId}";
         }
     }
 

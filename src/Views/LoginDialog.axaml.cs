@@ -62,7 +62,7 @@ public partial class LoginDialog : SukiWindow
 
     private void OnLoginTabsSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (LoginTabs.SelectedIndex == 1 && _qrCts == null) _ = StartQrAuthAsync();
+        if (sender is TabControl { SelectedIndex: 1 } && _qrCts == null) _ = StartQrAuthAsync();
     }
 
     private async Task StartQrAuthAsync()
