@@ -72,6 +72,7 @@ public class AccountManager : IAccountManager
         session.SteamService.GoOffline();
         session.IdlingGames = new List<FarmingGame>();
         session.Status = "已停止";
+        LogService.Instance.Log("已停止挂卡并下线", session.Username);
     }
 
     private static async Task RunAsync(AccountSession session, CancellationToken token)
@@ -145,6 +146,7 @@ public class AccountManager : IAccountManager
             service.StopIdle();
             session.IdlingGames = new List<FarmingGame>();
             session.Status = "账户正在其他设备上游戏，暂停挂卡";
+            LogService.Instance.Log(session.Status, session.Username);
             return;
         }
         var farmable = await service.GetFarmableGamesAsync();
@@ -168,7 +170,7 @@ public class AccountManager : IAccountManager
             1 => $"正在挂卡: {games[0].Name}",
             _ => $"正在同时挂 {games.Count} 个游戏"
         };
-        LogService.Instance.Log(session.Status, session.Username);
+        LogService.Instance.Log($"{session.Status} [{string.Join(", ", games.Select(g => g.AppId))}]", session.Username);
     }
 
     /// <summary>

@@ -100,14 +100,9 @@ public partial class AccountViewModel : ObservableObject
     public string PlayableGameName => Session.IdlingGames.Count == 0 ? "未在挂卡" : CurrentGameName;
 
     /// <summary>
-    /// 当前挂卡游戏名称
+    /// 当前挂卡游戏名称（同时挂多个时为第一个）
     /// </summary>
-    public string CurrentGameName => Session.IdlingGames.Count switch
-    {
-        0 => string.Empty,
-        1 => Session.IdlingGames[0].Name,
-        var n => $"{Session.IdlingGames[0].Name} 等 {n} 个游戏"
-    };
+    public string CurrentGameName => Session.IdlingGames.FirstOrDefault()?.Name ?? string.Empty;
 
     /// <summary>
     /// 当前游戏已玩小时数
