@@ -9,7 +9,7 @@ public class SteamTests
         Assert.True(a.LoggedIn);
         Assert.Equal("Alice", a.Session.PersonaName);
         Assert.Equal([440u], Idling("alice"));
-        Assert.NotNull((await Stored()).Single().RefreshToken);
+        Assert.NotNull(Stored().Single().RefreshToken);
     });
 
     [AvaloniaFact]
@@ -35,7 +35,7 @@ public class SteamTests
         await vm.AddAccountWithCredentialsAsync("nobody", "x", null, On);
         Assert.Equal(["密码错误", "账户不存在"], Toasts(vm.ToastManager));
         Assert.Empty(vm.Accounts);
-        Assert.Empty(await Stored());
+        Assert.Empty(Stored());
     });
 
     [AvaloniaFact]
@@ -43,7 +43,7 @@ public class SteamTests
     {
         await Alice(vm);
         vm.ExitApplicationCommand.Execute(null);
-        var data = await Stored();
+        var data = Stored();
         data[0].Password = null;
         await Vm(async vm2 =>
         {
@@ -110,7 +110,9 @@ public class SteamTests
         await a.ResetSelectedPersonaStateCommand.ExecuteAsync(null);
         Assert.Equal(EPersonaState.Invisible, StandIn.PersonaStates["alice"]);
         Assert.True(a.PersonaState);
-        Assert.Equal(LoginPersonaState.Invisible, (await Stored()).Single().LoginPersonaState);
+        Assert.Equal(LoginPersonaState.Invisible, Stored().Single().LoginPersonaState);
+        await a.ResetSelectedPersonaStateCommand.ExecuteAsync(null);
+        Assert.Equal(EPersonaState.Online, StandIn.PersonaStates["alice"]);
     });
 
     [AvaloniaFact]
@@ -121,25 +123,28 @@ public class SteamTests
         await Until(() => Idling("bob").Count > 0);
         await vm.ConfirmRemoveAccountAsync(a);
         Assert.Empty(Idling("alice"));
-        Assert.Equal(["bob"], (await Stored()).Select(d => d.Username));
+        Assert.Equal(["bob"], Stored().Select(d => d.Username));
         vm.ExitApplicationCommand.Execute(null);
         Assert.Empty(Idling("bob"));
         await Until(() => !vm.Accounts.Single().Connected);
     });
 
     [AvaloniaFact]
-    public Task LoginErrors_RetryOrClearToken() => Vm(async vm =>
+    public Task LoginErrors_RetryOrClearToken() => Vm(async _ =>
     {
         Assert.DoesNotContain(Enum.GetValues<EResult>(), r => SteamResultHelper.ShouldClearCredentials(r) && (SteamResultHelper.IsRetryableError(r) || SteamResultHelper.NeedsAuthCode(r)));
         Assert.Equal("密码错误 [EResult.InvalidPassword]", SteamResultHelper.GetDetailedDescription(EResult.InvalidPassword));
         Edit("\"name\": \"alice\",", "\"name\": \"alice\", \"logOnResult\": \"ServiceUnavailable\",");
-        await new AccountStorage().SaveAccountsAsync([
-            new() { Username = "alice", RefreshToken = StandIn.RefreshToken("alice", "alice-pass") },
-            new() { Username = "bob", RefreshToken = "stale" }]);
-        await vm.InitializeAsync();
-        var (alice, bob) = (vm.Accounts[0].Session, vm.Accounts[1].Session);
-        await Until(() => alice.Status.Contains("稍后重试") && bob.Status == SteamResultHelper.GetLoginErrorMessage(EResult.Expired));
+        var m = new AccountManager();
+        var (alice, bob) = (m.AddAccount("alice", ""), m.AddAccount("bob", ""));
+        (alice.RefreshToken, bob.RefreshToken) = (StandIn.RefreshToken("alice", "alice-pass"), "stale");
+        var run = m.StartAccountAsync(alice);
+        await m.StartAccountAsync(bob);
         Assert.Null(bob.RefreshToken);
-        Assert.NotNull(alice.RefreshToken);
+        Assert.Equal(SteamResultHelper.GetLoginErrorMessage(EResult.Expired), bob.Status);
+        await Until(() => alice.Status.Contains("稍后重试"));
+        Assert.False(run.IsCompleted);
+        m.StopAccount(alice);
+        await run;
     });
 }
