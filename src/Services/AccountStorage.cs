@@ -24,9 +24,10 @@ public class AccountStorage : IAccountStorage
     {
         using var aes = Aes.Create();
         aes.Key = await GetKeyAsync();
-        var plain = JsonSerializer.SerializeToUtf8Bytes(accounts.ToList());
-        var data = aes.IV.Concat(aes.EncryptCbc(plain, aes.IV)).ToArray();
+        var list = accounts.ToList();
+        var data = aes.IV.Concat(aes.EncryptCbc(JsonSerializer.SerializeToUtf8Bytes(list), aes.IV)).ToArray();
         await File.WriteAllBytesAsync(DataFile, data);
+        LogService.Instance.Log($"已保存 {list.Count} 个账户: {string.Join(", ", list.Select(a => a.Username))}");
     }
 
     /// <summary>

@@ -103,6 +103,7 @@ public partial class MainViewModel : ObservableObject
     {
         OnPropertyChanged(nameof(IsSearchActive));
         UpdateFilteredAccounts();
+        LogService.Instance.Log($"搜索账户: \"{value}\"，显示 {FilteredAccounts.Count} 个");
     }
 
     private void UpdateFilteredAccounts()
@@ -267,7 +268,11 @@ public partial class MainViewModel : ObservableObject
     /// 显示主窗口
     /// </summary>
     [RelayCommand]
-    private void ShowApplication() => ShowWindowRequested?.Invoke(this, EventArgs.Empty);
+    private void ShowApplication()
+    {
+        LogService.Instance.Log("显示主窗口");
+        ShowWindowRequested?.Invoke(this, EventArgs.Empty);
+    }
 
     /// <summary>
     /// 停止全部账户后退出
