@@ -90,27 +90,22 @@ public class AccountManager : IAccountManager
                     return;
                 }
                 session.Status = "正在登录...";
-                LoginResult? result = null;
-                void OnResult(object? sender, LoginResult r) => result = r;
-                service.LoginResultReceived += OnResult;
+                LoginResult result;
                 try
                 {
-                    if (session.RefreshToken != null) await service.GoOnlineAsync(session.RefreshToken);
-                    else await service.GoOnlineWithPasswordAsync(session.Password!);
+                    result = await SignInAsync(session, s => session.RefreshToken != null
+                        ? s.GoOnlineAsync(session.RefreshToken)
+                        : s.GoOnlineWithPasswordAsync(session.Password!));
                 }
                 catch (TimeoutException ex)
                 {
                     result = new LoginResult { Result = EResult.Timeout, Message = ex.Message };
                 }
-                finally
-                {
-                    service.LoginResultReceived -= OnResult;
-                }
                 token.ThrowIfCancellationRequested();
-                if (result is not { Success: true })
+                if (!result.Success)
                 {
-                    var retry = result == null || SteamResultHelper.IsRetryableError(result.Result);
-                    session.Status = retry ? $"{result?.Message}，稍后重试" : result!.Message;
+                    var retry = SteamResultHelper.IsRetryableError(result.Result);
+                    session.Status = retry ? $"{result.Message}，稍后重试" : result.Message;
                     if (!retry) return;
                     await Task.Delay(AppConstants.RetryDelay, token);
                     continue;
@@ -132,6 +127,25 @@ public class AccountManager : IAccountManager
                 session.Status = $"获取游戏列表失败: {ex.Message}";
             }
             await Task.Delay(AppConstants.FarmingCheckInterval, token);
+        }
+    }
+
+    /// <summary>
+    /// 登录并等待该账户的登录结果
+    /// </summary>
+    internal static async Task<LoginResult> SignInAsync(AccountSession session, Func<ISteamService, Task> signIn)
+    {
+        var done = new TaskCompletionSource<LoginResult>(TaskCreationOptions.RunContinuationsAsynchronously);
+        void OnResult(object? sender, LoginResult result) => done.TrySetResult(result);
+        session.SteamService.LoginResultReceived += OnResult;
+        try
+        {
+            await signIn(session.SteamService);
+            return await done.Task;
+        }
+        finally
+        {
+            session.SteamService.LoginResultReceived -= OnResult;
         }
     }
 

@@ -201,7 +201,7 @@ public partial class MainViewModel : ObservableObject
     {
         var session = CreateSession(username, password);
         session.LoginPersonaState = personaState;
-        await FinishAddAsync(session, await SignInAsync(session, async service =>
+        await FinishAddAsync(session, await AccountManager.SignInAsync(session, async service =>
         {
             await service.ConnectAsync();
             service.LogOn(username, password, authCode, authCode);
@@ -216,23 +216,7 @@ public partial class MainViewModel : ObservableObject
         var session = CreateSession(result.AccountName!, string.Empty);
         session.RefreshToken = result.RefreshToken;
         session.LoginPersonaState = personaState;
-        await FinishAddAsync(session, await SignInAsync(session, service => service.GoOnlineAsync(result.RefreshToken!)));
-    }
-
-    private static async Task<LoginResult> SignInAsync(AccountSession session, Func<ISteamService, Task> signIn)
-    {
-        var done = new TaskCompletionSource<LoginResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-        void OnResult(object? sender, LoginResult result) => done.TrySetResult(result);
-        session.SteamService.LoginResultReceived += OnResult;
-        try
-        {
-            await signIn(session.SteamService);
-            return await done.Task;
-        }
-        finally
-        {
-            session.SteamService.LoginResultReceived -= OnResult;
-        }
+        await FinishAddAsync(session, await AccountManager.SignInAsync(session, service => service.GoOnlineAsync(result.RefreshToken!)));
     }
 
     private async Task FinishAddAsync(AccountSession session, LoginResult result)

@@ -29,7 +29,6 @@ public sealed class AuthPollResult
 public sealed class AccessTokenGenerateResult
 {
     public string AccessToken { get; init; } = "";
-    public string RefreshToken { get; init; } = "";
 }
 
 public sealed class AuthenticationException(EResult result) : Exception($"Authentication failed with result {result}")
@@ -52,7 +51,7 @@ public sealed class SteamAuthentication
     {
         var a = StandIn.Load().Accounts?.FirstOrDefault(a => a.SteamId == steamID.ConvertToUInt64());
         if (a == null || refreshToken != StandIn.RefreshToken(a.Name, a.Password)) throw new AuthenticationException(EResult.AccessDenied);
-        return new AccessTokenGenerateResult { AccessToken = StandIn.AccessToken(a.Name, a.Password), RefreshToken = refreshToken };
+        return new AccessTokenGenerateResult { AccessToken = StandIn.AccessToken(a.Name, a.Password) };
     });
 
     public Task<QrAuthSession> BeginAuthSessionViaQRAsync(AuthSessionDetails details) =>

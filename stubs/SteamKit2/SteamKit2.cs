@@ -135,8 +135,6 @@ namespace SteamKit2
             });
         }
 
-        public string? GetPersonaName() => c.Current()?.PersonaName;
-
         public sealed class PersonaStateCallback : CallbackMsg
         {
             public SteamID FriendID { get; init; } = new(0);
