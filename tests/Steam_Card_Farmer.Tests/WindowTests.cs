@@ -100,6 +100,18 @@ public class WindowTests
     }, true);
 
     [AvaloniaFact]
+    public Task TrayMinimize_HidesUntilShown() => Vm(vm =>
+    {
+        AppSettings.Instance.MinimizeBehavior = MinimizeBehavior.Tray;
+        Win.WindowState = WindowState.Minimized;
+        Assert.False(Win.IsVisible);
+        vm.ShowApplicationCommand.Execute(null);
+        Assert.True(Win.IsVisible);
+        AppSettings.Instance.MinimizeBehavior = MinimizeBehavior.Taskbar;
+        return Task.CompletedTask;
+    }, true);
+
+    [AvaloniaFact]
     public Task QrSignIn_AddsInvisibleAccount() => Vm(async vm =>
     {
         Edit("\"qrApprover\": null", "\"qrApprover\": \"alice\"");
