@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls.Notifications;
@@ -19,8 +20,8 @@ namespace Steam_Card_Farmer.ViewModels
     {
         /// <summary>
         /// Games is the session's own FarmableGames collection, not a copy, so every add or remove
-        /// here changes the session at once. Cancel has to undo additions explicitly for that
-        /// reason.
+        /// here changes the session at once. Cancel has to undo additions and removals explicitly
+        /// for that reason.
         /// </summary>
         private readonly AccountSession _session;
         private readonly Services.ISteamService _steamService;
@@ -111,10 +112,10 @@ namespace Steam_Card_Farmer.ViewModels
         }
 
         /// <summary>
-        /// Snapshot of manual AppIds at open time. Cancel removes any manual game whose id is not
-        /// in this set.
+        /// Snapshot of the manual games and their selection at open time. Cancel puts exactly these
+        /// back, in this order.
         /// </summary>
-        private readonly HashSet<uint> _savedManualAppIds;
+        private readonly List<(FarmingGame Game, bool IsSelected)> _savedManualGames;
 
         /// <summary>
         /// 构造函数
@@ -136,15 +137,20 @@ namespace Steam_Card_Farmer.ViewModels
             // 恢复时间上限
             _bulkHoursThresholdText = _session.BulkHoursThreshold.ToString("F1");
 
-            // 记录已保存的手动游戏 ID，用于取消时清理
-            _savedManualAppIds = new HashSet<uint>(Games.Where(g => g.IsManuallyAdded).Select(g => g.AppId));
+            // 记录已保存的手动游戏及其选择状态，用于取消时还原
+            _savedManualGames = Games.Where(g => g.IsManuallyAdded).Select(g => (g, g.IsSelected)).ToList();
 
-            // 监听游戏列表变化
-            Games.CollectionChanged += (s, e) => UpdateFilteredGames();
+            // 监听游戏列表变化（保存或取消关闭时退订）
+            Games.CollectionChanged += OnGamesChanged;
 
             // 初始化过滤列表
             UpdateFilteredGames();
         }
+
+        /// <summary>
+        /// 游戏列表变化时重建过滤列表
+        /// </summary>
+        private void OnGamesChanged(object? sender, NotifyCollectionChangedEventArgs e) => UpdateFilteredGames();
 
         /// <summary>
         /// 更新过滤后的游戏列表（根据当前模式和搜索文本过滤）
@@ -331,15 +337,11 @@ namespace Steam_Card_Farmer.ViewModels
         [RelayCommand]
         private void Save(Action? closeAction)
         {
-            // 1. 更新会话模式
-            _session.FarmingMode = SelectedMode;
-
-            // 2. 批量模式下保存时间上限
+            // 1. 批量模式下保存时间上限
             if (SelectedMode == FarmingMode.MultiSequential)
             {
-                // The mode was already written to the session above, so a rejected threshold
-                // leaves the new mode on the session without raising RequestSave. Accepted range
-                // is greater than 0 up to 100 inclusive, parsed with the current culture.
+                // Accepted range is greater than 0 up to 100 inclusive, parsed with the current
+                // culture.
                 if (!double.TryParse(BulkHoursThresholdText?.Trim(), out double threshold) || threshold <= 0 || threshold > 100)
                 {
                     var toast = _toastManager.CreateToast()
@@ -354,7 +356,7 @@ namespace Steam_Card_Farmer.ViewModels
                 _session.BulkHoursThreshold = threshold;
             }
 
-            // 3. 指定ID模式下：将当前选中的手动游戏ID设为挂卡目标
+            // 2. 指定ID模式下：将当前选中的手动游戏ID设为挂卡目标
             if (SelectedMode == FarmingMode.SpecificId)
             {
                 var selectedGames = Games.Where(g => g.IsSelected && g.IsManuallyAdded).ToList();
@@ -378,6 +380,9 @@ namespace Steam_Card_Farmer.ViewModels
                 // Every mode other than SpecificId resets the target to 0.
                 _session.SpecificAppId = 0;
             }
+
+            // 3. 验证通过后再更新会话模式
+            _session.FarmingMode = SelectedMode;
 
             // 4. 同步游戏选择状态（反转为黑名单）
             _session.BlacklistedAppIds.Clear();
@@ -412,6 +417,7 @@ namespace Steam_Card_Farmer.ViewModels
             savedToast.Queue();
 
             // 7. 关闭窗口
+            Games.CollectionChanged -= OnGamesChanged;
             closeAction?.Invoke();
         }
 
@@ -421,22 +427,27 @@ namespace Steam_Card_Farmer.ViewModels
         [RelayCommand]
         private void Cancel(Action? closeAction)
         {
-            // 移除本次打开期间新增的手动游戏
-            foreach (var game in Games.Where(g => g.IsManuallyAdded && !_savedManualAppIds.Contains(g.AppId)).ToList())
+            // 还原打开时的手动游戏：撤销本次新增与移除，按原顺序与选择状态放回
+            foreach (var game in Games.Where(g => g.IsManuallyAdded).ToList())
             {
                 // The removal set is copied with ToList first, because removing from Games while
                 // enumerating it would throw InvalidOperationException.
                 Games.Remove(game);
             }
+            foreach (var (game, isSelected) in _savedManualGames)
+            {
+                game.IsSelected = isSelected;
+                Games.Add(game);
+            }
 
             // 还原选择状态
-            foreach (var game in Games)
+            foreach (var game in Games.Where(g => !g.IsManuallyAdded))
             {
-                // Only unselected account games are ever put in the blacklist, so after cancelling
-                // every manually added game that remains comes back selected, whatever its state
-                // was when the window opened.
+                // Only unselected account games are ever put in the blacklist, so the blacklist
+                // gives back their selection.
                 game.IsSelected = !_session.BlacklistedAppIds.Contains(game.AppId);
             }
+            Games.CollectionChanged -= OnGamesChanged;
             closeAction?.Invoke();
         }
     }

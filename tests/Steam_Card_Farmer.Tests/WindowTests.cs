@@ -153,6 +153,7 @@ public class WindowTests
         s.BlacklistedAppIds.Add(440);
         foreach (var (id, name) in new[] { (220u, "Half-Life 2"), (620u, "Portal 2"), (440u, "Team Fortress 2") })
             s.FarmableGames.Add(new() { AppId = id, Name = name, IsSelected = id != 440 });
+        foreach (var id in new[] { 10u, 20u }) s.FarmableGames.Add(new() { AppId = id, IsSelected = id == 10, IsManuallyAdded = true });
         var toasts = new SukiToastManager();
         var g = new GameSelectionViewModel(s, new SteamService(s), toasts);
         var saved = 0;
@@ -166,9 +167,9 @@ public class WindowTests
         g.SearchText = "HALF life!";
         Assert.Equal([220u], g.FilteredGames.Select(x => x.AppId));
         g.ToggleSelectAllCommand.Execute(null);
-        Assert.Equal([false, true, false], s.FarmableGames.Select(x => x.IsSelected));
+        Assert.Equal([false, true, false, true, false], s.FarmableGames.Select(x => x.IsSelected));
         foreach (var id in new[] { "abc", "0", "730", "730" }) { g.NewAppIdText = id; await g.AddSpecificGameCommand.ExecuteAsync(null); }
-        var cs = s.FarmableGames.Single(x => x.IsManuallyAdded);
+        var cs = s.FarmableGames.Single(x => x.AppId == 730);
         Assert.Equal((730u, "Counter-Strike 2"), (cs.AppId, cs.Name));
         Assert.Equal(2, Toasts(toasts).Count(c => c == "请输入有效的游戏 ID（正整数）"));
         Assert.Contains("游戏 ID 730 已在列表中", Toasts(toasts));
@@ -176,9 +177,11 @@ public class WindowTests
         Assert.Contains("只能移除手动添加的游戏", Toasts(toasts));
         g.RemoveGameCommand.Execute(cs);
         Assert.DoesNotContain(cs, s.FarmableGames);
+        g.RemoveGameCommand.Execute(s.FarmableGames.Single(x => x.AppId == 10));
         g.NewAppIdText = "570";
         await g.AddSpecificGameCommand.ExecuteAsync(null);
         g.CancelCommand.Execute(null);
-        Assert.Equal([(220u, true), (620, true), (440, false)], s.FarmableGames.Select(x => (x.AppId, x.IsSelected)));
+        Assert.Equal([(220u, true), (620, true), (440, false), (10, true), (20, false)], s.FarmableGames.Select(x => (x.AppId, x.IsSelected)));
+        Assert.Equal(FarmingMode.SingleSequential, s.FarmingMode);
     }
 }
