@@ -24,7 +24,7 @@ namespace Steam_Card_Farmer.ViewModels
         /// for that reason.
         /// </summary>
         private readonly AccountSession _session;
-        private readonly Services.ISteamService _steamService;
+        private readonly Services.ISteamService? _steamService;
         private readonly ISukiToastManager _toastManager;
 
         // 搜索文本
@@ -125,7 +125,7 @@ namespace Steam_Card_Farmer.ViewModels
             _session = session ?? throw new ArgumentNullException(nameof(session));
             // A null service is allowed. AddSpecificGameAsync then uses the placeholder name
             // instead of loading details.
-            _steamService = steamService!;  // 测试时可为 null
+            _steamService = steamService;  // 测试时可为 null
             _toastManager = toastManager ?? throw new ArgumentNullException(nameof(toastManager));
 
             // 引用 Session 中的游戏列表
@@ -209,13 +209,13 @@ namespace Steam_Card_Farmer.ViewModels
             // rejected separately.
             if (!uint.TryParse(NewAppIdText?.Trim(), out uint appId) || appId == 0)
             {
-                var toast = _toastManager.CreateToast()
+                _toastManager.CreateToast()
                     .OfType(NotificationType.Warning)
                     .WithTitle("添加失败")
                     .WithContent("请输入有效的游戏 ID（正整数）")
                     .Dismiss().ByClicking()
-                    .Dismiss().After(TimeSpan.FromSeconds(3));
-                toast.Queue();
+                    .Dismiss().After(TimeSpan.FromSeconds(3))
+                    .Queue();
                 return;
             }
 
@@ -224,13 +224,13 @@ namespace Steam_Card_Farmer.ViewModels
             {
                 // Only manual entries count as duplicates, so an AppId already fetched from the
                 // account can still be added as a manual game.
-                var toast = _toastManager.CreateToast()
+                _toastManager.CreateToast()
                     .OfType(NotificationType.Warning)
                     .WithTitle("添加失败")
                     .WithContent($"游戏 ID {appId} 已在列表中")
                     .Dismiss().ByClicking()
-                    .Dismiss().After(TimeSpan.FromSeconds(3));
-                toast.Queue();
+                    .Dismiss().After(TimeSpan.FromSeconds(3))
+                    .Queue();
                 return;
             }
 
@@ -248,13 +248,13 @@ namespace Steam_Card_Farmer.ViewModels
             NewAppIdText = string.Empty;
 
             // 成功提示
-            var successToast = _toastManager.CreateToast()
+            _toastManager.CreateToast()
                 .OfType(NotificationType.Success)
                 .WithTitle("添加成功")
                 .WithContent($"已添加游戏 ID: {appId}，正在加载详情...")
                 .Dismiss().ByClicking()
-                .Dismiss().After(TimeSpan.FromSeconds(2));
-            successToast.Queue();
+                .Dismiss().After(TimeSpan.FromSeconds(2))
+                .Queue();
 
             // 异步加载游戏名称
             if (_steamService != null)
@@ -292,26 +292,26 @@ namespace Steam_Card_Farmer.ViewModels
             // 只能移除手动添加的游戏
             if (!game.IsManuallyAdded)
             {
-                var toast = _toastManager.CreateToast()
+                _toastManager.CreateToast()
                     .OfType(NotificationType.Warning)
                     .WithTitle("移除失败")
                     .WithContent("只能移除手动添加的游戏")
                     .Dismiss().ByClicking()
-                    .Dismiss().After(TimeSpan.FromSeconds(3));
-                toast.Queue();
+                    .Dismiss().After(TimeSpan.FromSeconds(3))
+                    .Queue();
                 return;
             }
             
             Games.Remove(game);
             UpdateFilteredGames();
             
-            var removeToast = _toastManager.CreateToast()
+            _toastManager.CreateToast()
                 .OfType(NotificationType.Information)
                 .WithTitle("已移除")
                 .WithContent($"已移除游戏 ID: {game.AppId}")
                 .Dismiss().ByClicking()
-                .Dismiss().After(TimeSpan.FromSeconds(2));
-            removeToast.Queue();
+                .Dismiss().After(TimeSpan.FromSeconds(2))
+                .Queue();
         }
 
         /// <summary>
@@ -344,13 +344,13 @@ namespace Steam_Card_Farmer.ViewModels
                 // culture.
                 if (!double.TryParse(BulkHoursThresholdText?.Trim(), out double threshold) || threshold <= 0 || threshold > 100)
                 {
-                    var toast = _toastManager.CreateToast()
+                    _toastManager.CreateToast()
                         .OfType(NotificationType.Warning)
                         .WithTitle("验证失败")
                         .WithContent("请输入有效的时间上限（0.1 ~ 100 小时）")
                         .Dismiss().ByClicking()
-                        .Dismiss().After(TimeSpan.FromSeconds(3));
-                    toast.Queue();
+                        .Dismiss().After(TimeSpan.FromSeconds(3))
+                        .Queue();
                     return;
                 }
                 _session.BulkHoursThreshold = threshold;
@@ -362,13 +362,13 @@ namespace Steam_Card_Farmer.ViewModels
                 var selectedGames = Games.Where(g => g.IsSelected && g.IsManuallyAdded).ToList();
                 if (selectedGames.Count == 0)
                 {
-                    var toast = _toastManager.CreateToast()
+                    _toastManager.CreateToast()
                         .OfType(NotificationType.Warning)
                         .WithTitle("验证失败")
                         .WithContent("指定ID模式下请添加并选择至少一个游戏")
                         .Dismiss().ByClicking()
-                        .Dismiss().After(TimeSpan.FromSeconds(3));
-                    toast.Queue();
+                        .Dismiss().After(TimeSpan.FromSeconds(3))
+                        .Queue();
                     return;
                 }
                 // With several manual games selected, only the first in Games order is stored. The
@@ -408,13 +408,13 @@ namespace Steam_Card_Farmer.ViewModels
                 FarmingMode.SpecificId => $"指定ID挂机 (已选 {Games.Count(g => g.IsSelected && g.IsManuallyAdded)} 个)",
                 _ => "已保存"
             };
-            var savedToast = _toastManager.CreateToast()
+            _toastManager.CreateToast()
                 .OfType(NotificationType.Success)
                 .WithTitle("游戏选择")
                 .WithContent($"模式: {modeName}")
                 .Dismiss().ByClicking()
-                .Dismiss().After(TimeSpan.FromSeconds(3));
-            savedToast.Queue();
+                .Dismiss().After(TimeSpan.FromSeconds(3))
+                .Queue();
 
             // 7. 关闭窗口
             Games.CollectionChanged -= OnGamesChanged;
