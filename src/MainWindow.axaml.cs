@@ -83,7 +83,7 @@ namespace Steam_Card_Farmer
         
         private bool TryAcquireSingleInstanceLock()
         {
-            var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Steam_Card_Farmer");
+            var appData = AppConstants.AppDataFolder;
             if (!Directory.Exists(appData))
             {
                 Directory.CreateDirectory(appData);
